@@ -202,7 +202,7 @@ namespace Monirons
                     // PtrToStructure builds a new managed copy, so entries in mibi stay valid
                     // after the block is freed.
                     mibi[i] = (MonironIndxBaseInfo)Marshal.PtrToStructure(mibiCur, mibi[0].GetType());
-                    mibiCur = (IntPtr)((Int64)mibiCur + sizeTmp);
+                    mibiCur += sizeTmp;
                 }
             }
 
